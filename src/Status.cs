@@ -1,0 +1,108 @@
+using System.IO;
+using System.Net;
+using System.Xml.Linq;
+
+namespace BeltaVo
+{
+    /// <summary>
+    /// Writes status and error reports as SOAP-style envelopes. Every method first creates the Upo
+    /// folder, even when it saves elsewhere.
+    /// </summary>
+    class Status
+    {
+        /// <summary>
+        /// Saves to the given path, not under Upo. Status holds the numeric value and StatusOpis
+        /// its text form.
+        /// </summary>
+        public void ZapiszBladDoPliku(string path, CannotReadInitUploadObjectException e, string referenceName)
+        {
+            if (!Directory.Exists(Properties.Settings.Default.Upo))
+                Directory.CreateDirectory(Properties.Settings.Default.Upo);
+            XDocument xml = new XDocument(new XDeclaration("1.0", "UTF-8", ""),
+                new XElement(nameSpace + "Envelope",
+                    new XAttribute(XNamespace.Xmlns + "soapenv", nameSpace),
+                    new XElement(nameSpace + "Body",
+                        new XElement(nameSpace1 + "sendDocumentResponse",
+                            new XAttribute(XNamespace.Xmlns + "ns", nameSpace1),
+                            new XElement(nameSpace1 + "refId", referenceName),
+                            new XElement(nameSpace1 + "Status", (int)e.Status),
+                            new XElement(nameSpace1 + "StatusOpis", e.Status),
+                            new XElement(nameSpace1 + "Opis", e.Message))))
+                    );
+            xml.Save(path);
+        }
+        /// <summary>
+        /// The envelope carries only a Błąd element with the message, and any file already at path
+        /// is overwritten.
+        /// </summary>
+        public void ZapiszBladDoPliku(string path, string error)
+        {
+            if (!Directory.Exists(Properties.Settings.Default.Upo))
+                Directory.CreateDirectory(Properties.Settings.Default.Upo);
+            XDocument xml = new XDocument(new XDeclaration("1.0", "UTF-8", ""),
+                new XElement(nameSpace + "Envelope",
+                    new XAttribute(XNamespace.Xmlns + "soapenv", nameSpace),
+                    new XElement(nameSpace + "Body",
+                        new XElement(nameSpace1 + "sendDocumentResponse",
+                           new XAttribute(XNamespace.Xmlns + "ns", nameSpace1),
+                           new XElement(nameSpace1 + "Błąd", error))))
+                    );
+            xml.Save(path);
+        }
+
+        /// <summary>
+        /// Saves to Upo\&lt;fileName&gt;.status. Status is the numeric code and StatusOpis the enum
+        /// name, for example 404 and "NotFound".
+        /// </summary>
+        public  void ZapiszStatusDoXml(string fileName, HttpStatusCode status, string referenceName, string answer = null)
+        {
+            if (!Directory.Exists(Properties.Settings.Default.Upo))
+                Directory.CreateDirectory(Properties.Settings.Default.Upo);
+            XDocument xml = new XDocument(new XDeclaration("1.0", "UTF-8", ""),
+                new XElement(nameSpace + "Envelope",
+                    new XAttribute(XNamespace.Xmlns + "soapenv", nameSpace),
+                    new XElement(nameSpace + "Body",
+                        new XElement(nameSpace1 + "sendDocumentResponse",
+                            new XAttribute(XNamespace.Xmlns + "ns", nameSpace1),
+                            new XElement(nameSpace1 + "refId", referenceName),
+                            new XElement(nameSpace1 + "Status", (int)status),
+                            new XElement(nameSpace1 + "StatusOpis", status),
+                            new XElement(nameSpace1 + "Opis", answer))))
+                    );
+            var pathUpo = Properties.Settings.Default.Upo + "\\" + fileName + ".status";
+           xml.Save(pathUpo);
+        }
+
+        /// <summary>
+        /// Writes the same .status file, with code and description from the server reply. Any UPO
+        /// text is saved unchanged as Upo\_&lt;fileName&gt;.
+        /// </summary>
+        public void ZapiszStatusDoXml(StatusRequest req, string fileName, string referenceName)
+        {
+            if (!Directory.Exists(Properties.Settings.Default.Upo))
+                Directory.CreateDirectory(Properties.Settings.Default.Upo);
+            XDocument xml = new XDocument(new XDeclaration("1.0", "UTF-8", ""),
+                new XElement(nameSpace + "Envelope",
+                    new XAttribute(XNamespace.Xmlns + "soapenv", nameSpace),
+                    new XElement(nameSpace + "Body",
+                        new XElement(nameSpace1 + "sendDocumentResponse",
+                            new XAttribute(XNamespace.Xmlns + "ns", nameSpace1),
+                            new XElement(nameSpace1 + "refId", referenceName),
+                            new XElement(nameSpace1 + "Status", req.Code),
+                            new XElement(nameSpace1 + "StatusOpis", req.Description))))
+                    );
+            ;
+            var pathStatus = Properties.Settings.Default.Upo + "\\" + fileName + ".status";
+            xml.Save(pathStatus);
+            if(req.Upo != "")
+            File.WriteAllText(Properties.Settings.Default.Upo + "\\_" + fileName, req.Upo);
+        }
+
+        private XNamespace nameSpace = "http://schemas.xmlsoap.org/soap/envelope/";
+        private XNamespace nameSpace2 = "ns:refId";
+        private XNamespace nameSpace1 = "https://bramka.e-dokumenty.mf.gov.pl/xsd";
+        private XNamespace ns = "ns";
+
+
+    }
+}
