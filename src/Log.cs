@@ -12,7 +12,7 @@ namespace BeltaVo
         public Log()
         {
             // Logs go to the user's roaming application data folder.
-            FolderPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\axel" + @"\"; /* Ścieżka do folderu z przeznaczonymi logami */
+            FolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "axel"); /* Ścieżka do folderu z przeznaczonymi logami */
             FileName = "JPK"; /* Nazwa pliku do logowania */
         }
 
@@ -26,9 +26,8 @@ namespace BeltaVo
                 }
 
                 DateTime czas = DateTime.Now; /* Pobranie czasu systemowego */
-                // One log file per day; the extra backslash makes a double separator, which
-                // Windows accepts.
-                string sciezka = FolderPath + @"\" + FileName + "_" + czas.ToString("dd.MM.yyyy") + ".log"; /* Ścieżka do konkretnego pliku */
+                // One log file per day.
+                string sciezka = Path.Combine(FolderPath, FileName + "_" + czas.ToString("dd.MM.yyyy") + ".log"); /* Ścieżka do konkretnego pliku */
 
                 // Without a reference number the entry is recorded as a send failure.
                 if (referenceNumber is null)

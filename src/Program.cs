@@ -47,9 +47,8 @@ namespace BeltaVo
                         // folder scan instead.
                         if (args.Length > 1 && Path.GetExtension(args[1]) == ".xml")
                         {
-                            // args[1] is appended to JPKsFolder with a backslash, so it is read as
-                            // a name inside that folder.
-                            string fileName = dir + "\\" + args[1];
+                            // args[1] is read as a name inside JPKsFolder.
+                            string fileName = Path.Combine(dir, args[1]);
                             WyslijJPK(fileName);
                         }
                         else
@@ -201,7 +200,7 @@ namespace BeltaVo
                     errors = true;
                     string date;
                     date = DateTime.Now.ToString("ddMMyyHHmmss");
-                    var destPath = Properties.Settings.Default.Archiwum + "\\" + Path.GetFileName(path);
+                    var destPath = Path.Combine(Properties.Settings.Default.Archiwum, Path.GetFileName(path));
                     // The extension is replaced by a ddMMyyHHmmss stamp, so JPK.xml becomes
                     // JPK.<stamp>. Two files with the same name archived in the same second
                     // collide, and File.Move throws IOException.

@@ -51,7 +51,7 @@ namespace BeltaVo
         }
 
         /// <summary>
-        /// Saves to Upo\&lt;fileName&gt;.status. Status is the numeric code and StatusOpis the enum
+        /// Saves to Upo/&lt;fileName&gt;.status. Status is the numeric code and StatusOpis the enum
         /// name, for example 404 and "NotFound".
         /// </summary>
         public  void ZapiszStatusDoXml(string fileName, HttpStatusCode status, string referenceName, string answer = null)
@@ -69,13 +69,13 @@ namespace BeltaVo
                             new XElement(nameSpace1 + "StatusOpis", status),
                             new XElement(nameSpace1 + "Opis", answer))))
                     );
-            var pathUpo = Properties.Settings.Default.Upo + "\\" + fileName + ".status";
+            var pathUpo = Path.Combine(Properties.Settings.Default.Upo, fileName + ".status");
            xml.Save(pathUpo);
         }
 
         /// <summary>
         /// Writes the same .status file, with code and description from the server reply. Any UPO
-        /// text is saved unchanged as Upo\_&lt;fileName&gt;.
+        /// text is saved unchanged as Upo/_&lt;fileName&gt;.
         /// </summary>
         public void ZapiszStatusDoXml(StatusRequest req, string fileName, string referenceName)
         {
@@ -92,10 +92,10 @@ namespace BeltaVo
                             new XElement(nameSpace1 + "StatusOpis", req.Description))))
                     );
             ;
-            var pathStatus = Properties.Settings.Default.Upo + "\\" + fileName + ".status";
+            var pathStatus = Path.Combine(Properties.Settings.Default.Upo, fileName + ".status");
             xml.Save(pathStatus);
             if(req.Upo != "")
-            File.WriteAllText(Properties.Settings.Default.Upo + "\\_" + fileName, req.Upo);
+            File.WriteAllText(Path.Combine(Properties.Settings.Default.Upo, "_" + fileName), req.Upo);
         }
 
         private XNamespace nameSpace = "http://schemas.xmlsoap.org/soap/envelope/";
