@@ -149,5 +149,17 @@ namespace BeltaVo.Tests
             Assert.Equal("404", Value("a.blad", "Status"));
             Assert.Contains("a.xml Błąd wysyłki", File.ReadAllText(LogFile()));
         }
+
+        [Fact]
+        public void StatusErrorAfterTheUploadIsSavedUnderUpo()
+        {
+            Helpers.WriteJpk(folder, "a.xml");
+            Settings.Default["Status"] = "http://localhost:" + fixture.Port + "/api/Storage/Nieznany/";
+
+            Assert.Equal(new[] { "Wybór certyfikatu", "Błąd połączenia" }, Run("JPK", "a.xml"));
+
+            Assert.Single(Directory.GetFiles(Path.Combine(folder, "Archiwum")));
+            Assert.Equal("404", Value("Upo/a.xml.status", "Status"));
+        }
     }
 }

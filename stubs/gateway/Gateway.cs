@@ -211,14 +211,14 @@ namespace Stubs
             }
             try
             {
-                Check(session);
+                string hash = Check(session);
                 session.Code = 200;
                 session.Description = "Przetwarzanie dokumentu zakończone poprawnie, pobierz UPO";
                 session.Upo = new XElement("Potwierdzenie",
                     new XElement("NumerReferencyjny", session.ReferenceNumber),
                     new XElement("NazwaPliku", session.FileName),
                     new XElement("KodFormularza", session.FormCode),
-                    new XElement("SkrotDokumentu", session.HashValue, new XAttribute("algorytm", "SHA-256")),
+                    new XElement("SkrotDokumentu", hash, new XAttribute("algorytm", "SHA-256")),
                     new XElement("DataPrzyjecia", DateTime.Now.ToString("s"))).ToString();
             }
             catch (Exception e)
@@ -233,9 +233,9 @@ namespace Stubs
 
         /// <summary>
         /// Decrypts each part on its own, joins them, unzips the document and compares it with
-        /// what InitUpload declared.
+        /// what InitUpload declared. Returns the SHA-256 it computed.
         /// </summary>
-        private void Check(Session session)
+        private string Check(Session session)
         {
             var zip = new MemoryStream();
             using (var aes = Aes.Create())
@@ -259,8 +259,10 @@ namespace Stubs
             }
             using (SHA256 sha256 = SHA256.Create())
             {
-                if (document.Length != session.ContentLength || Convert.ToBase64String(sha256.ComputeHash(document)) != session.HashValue)
+                string hash = Convert.ToBase64String(sha256.ComputeHash(document));
+                if (document.Length != session.ContentLength || hash != session.HashValue)
                     throw new InvalidDataException("Rozmiar lub skrót SHA-256 dokumentu nie zgadza się z zadeklarowanym");
+                return hash;
             }
         }
 
