@@ -23,7 +23,7 @@ namespace BeltaVo
         public InitUploadObject InitUploadSigned(XmlDocument xml)
         {
             /* Wybranie właściwego certyfikatu */
-            X509Store kolekcjaCertyfikatow = new X509Store(StoreName.AddressBook, StoreLocation.CurrentUser); /* Przepisanie całej zawartości storu do zmiennej kolekcjaCertyfikatow */
+            X509Store kolekcjaCertyfikatow = new X509Store(StoreName.My, StoreLocation.CurrentUser); /* Przepisanie całej zawartości storu do zmiennej kolekcjaCertyfikatow */
             kolekcjaCertyfikatow.Open(OpenFlags.ReadOnly);
 
             X509Certificate2Collection collectionCertificates = kolekcjaCertyfikatow.Certificates;
@@ -129,8 +129,7 @@ namespace BeltaVo
             X509Certificate2 certyfikatWybrany = new X509Certificate2();
 
 
-            // Same subject match as for init, but searched in the personal store instead of the
-            // address book.
+            // Same subject match in the personal store as for init.
             foreach (X509Certificate2 element in kolekcjaCertyfikatow)
             {
                 if (element.Subject.Contains(Settings.Default.Certyfikat))

@@ -28,7 +28,7 @@ namespace BeltaVo
         private string issuerName = null;
         private string digestMethod = null;
         private string digestValue = null;
-        private string signatureId = null;
+        private string signatureId = "Signature";
         private XmlDocument envelopedSignatureXmlDocument = null;
 
         public ElectronicSignature()
@@ -50,7 +50,6 @@ namespace BeltaVo
         {
             try
             {
-                // signatureId is never assigned here, so the Target becomes just "#".
                 xadesSignedXml.Signature.Id = signatureId;
                 XadesObject xadesObject = new XadesObject();
                 xadesObject.Id = "XadesObject";

@@ -43,9 +43,7 @@ namespace BeltaVo
 
                     try
                     {
-                        // The extension test is case-sensitive, so "X.XML" falls through to the
-                        // folder scan instead.
-                        if (args.Length > 1 && Path.GetExtension(args[1]) == ".xml")
+                        if (args.Length > 1 && Path.GetExtension(args[1]).Equals(".xml", StringComparison.OrdinalIgnoreCase))
                         {
                             // args[1] is read as a name inside JPKsFolder.
                             string fileName = Path.Combine(dir, args[1]);
@@ -109,11 +107,12 @@ namespace BeltaVo
         private static XmlDocument DoXmlDocument(XDocument xDocument)
         {
             var xmlDocument = new XmlDocument();
-            xmlDocument.CreateXmlDeclaration("1.0", "UTF-8", "");
+            var declaration = xmlDocument.CreateXmlDeclaration("1.0", "UTF-8", "");
             using (var xmlReader = xDocument.CreateReader())
             {
                 xmlDocument.Load(xmlReader);
             }
+            xmlDocument.InsertBefore(declaration, xmlDocument.DocumentElement);
             return xmlDocument;
         }
 

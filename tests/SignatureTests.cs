@@ -45,6 +45,9 @@ namespace BeltaVo.Tests
             Assert.NotNull(properties.SelectSingleNode("xades:SignedSignatureProperties/xades:SigningTime", ns));
             Assert.NotNull(properties.SelectSingleNode(".//xades:CertDigest", ns));
             Assert.Contains(signedXml.SignedInfo.References.Cast<Reference>(), r => r.Uri == "#" + properties.GetAttribute("Id"));
+            var signature = (XmlElement)signed.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0];
+            Assert.NotEmpty(signature.GetAttribute("Id"));
+            Assert.Equal("#" + signature.GetAttribute("Id"), ((XmlElement)signed.SelectSingleNode("//xades:QualifyingProperties", ns)).GetAttribute("Target"));
 
             XmlNode fileName = signed.GetElementsByTagName("FileName")[0];
             fileName.InnerText = "b.xml";
