@@ -14,7 +14,7 @@ namespace BeltaVo
         {
             Status = status;
         }
-        public CannotReadInitUploadObjectException(string Message) : base(Message)
+        public CannotReadInitUploadObjectException(string message) : base(message)
         {
         }
     }

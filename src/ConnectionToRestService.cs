@@ -23,10 +23,10 @@ namespace BeltaVo
         public InitUploadObject InitUploadSigned(XmlDocument xml)
         {
             /* Wybranie właściwego certyfikatu */
-            X509Store kolekcjaCertyfikatow = new X509Store(StoreName.My, StoreLocation.CurrentUser); /* Przepisanie całej zawartości storu do zmiennej kolekcjaCertyfikatow */
-            kolekcjaCertyfikatow.Open(OpenFlags.ReadOnly);
+            X509Store magazynCertyfikatow = new X509Store(StoreName.My, StoreLocation.CurrentUser); /* Przepisanie całej zawartości storu do zmiennej collectionCertificates */
+            magazynCertyfikatow.Open(OpenFlags.ReadOnly);
 
-            X509Certificate2Collection collectionCertificates = kolekcjaCertyfikatow.Certificates;
+            X509Certificate2Collection collectionCertificates = magazynCertyfikatow.Certificates;
             X509Certificate2 certificate = new X509Certificate2();
 
             // The first certificate whose subject contains the configured text wins; with no match
@@ -103,7 +103,7 @@ namespace BeltaVo
                     status.ZapiszStatusDoXml(fileName, response.StatusCode, request.ReferenceNumber, response.Content);
 
                     Log log = new Log();
-                    log.UtorzLog(fileName, request.ReferenceNumber);
+                    log.UtworzLog(fileName, request.ReferenceNumber);
 
                     throw new ConnectionException();
                 }
@@ -157,7 +157,7 @@ namespace BeltaVo
                 status.ZapiszStatusDoXml(nazwaPliku, response.StatusCode, request.ReferenceNumber, response.Content);
 
                 Log log = new Log();
-                log.UtorzLog(nazwaPliku, request.ReferenceNumber);
+                log.UtworzLog(nazwaPliku, request.ReferenceNumber);
 
                 throw new ConnectionException();
             }
@@ -181,7 +181,7 @@ namespace BeltaVo
                 status.ZapiszStatusDoXml(fileName, response.StatusCode, referenceNumber, response.Content);
 
                 Log log = new Log();
-                log.UtorzLog(fileName, referenceNumber);
+                log.UtworzLog(fileName, referenceNumber);
                 throw new ConnectionException();
             }
 
@@ -191,7 +191,7 @@ namespace BeltaVo
             
 
             Log logStatus = new Log();
-            logStatus.UtorzLog(fileName, referenceNumber);
+            logStatus.UtworzLog(fileName, referenceNumber);
         }
     }
 }

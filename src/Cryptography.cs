@@ -96,12 +96,12 @@ namespace BeltaVo
 
             try
             {
-                byte[] szyfrow;
+                byte[] zaszyfrowanyKlucz;
                 using (RSACryptoServiceProvider customRSA = (RSACryptoServiceProvider)kluczPubliczny.PublicKey.Key)
                 {
-                    szyfrow = customRSA.Encrypt(aes.Key, false);
+                    zaszyfrowanyKlucz = customRSA.Encrypt(aes.Key, false);
                 }
-                return Convert.ToBase64String(szyfrow);
+                return Convert.ToBase64String(zaszyfrowanyKlucz);
             }
             catch (CryptographicException e)
             {

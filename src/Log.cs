@@ -16,7 +16,7 @@ namespace BeltaVo
             FileName = "JPK"; /* Nazwa pliku do logowania */
         }
 
-        public void UtorzLog(string JPKFile, string referenceNumber = null)
+        public void UtworzLog(string JPKFile, string referenceNumber = null)
         {
             try
             {

@@ -42,8 +42,8 @@ namespace BeltaVo
         /// Builds the unsigned InitUpload request. filesNumber equals the part count. The AES
         /// element describes the per-part encryption, whose IV and RSA-wrapped key are passed in.
         /// </summary>
-        public XDocument UtworzXmlZadania(string encryptionKey, SystemCode kodformularza, string fileName,
-            string hashXml, string fileXmlLenght, List<AES256> listAES26, string IV_Value, string documentType)
+        public XDocument UtworzXmlZadania(string encryptionKey, SystemCode kodFormularza, string fileName,
+            string hashXml, string fileXmlLength, List<AES256> listAES256, string IV_Value, string documentType)
         {
             XNamespace nameSpace = "http://e-dokumenty.mf.gov.pl";
             XDocument xml = new XDocument(new XDeclaration("1.0", "UTF-8", ""),
@@ -58,18 +58,18 @@ namespace BeltaVo
                         ),
                         new XElement(nameSpace + "DocumentList",
                             new XElement(nameSpace + "Document",
-                                new XElement(nameSpace + "FormCode", kodformularza.Value,
-                                    new XAttribute("systemCode", kodformularza.Code),
-                                    new XAttribute("schemaVersion", kodformularza.SchemaVersion)
+                                new XElement(nameSpace + "FormCode", kodFormularza.Value,
+                                    new XAttribute("systemCode", kodFormularza.Code),
+                                    new XAttribute("schemaVersion", kodFormularza.SchemaVersion)
 
                                     ),
                                 new XElement(nameSpace + "FileName", fileName),
-                                new XElement(nameSpace + "ContentLength", fileXmlLenght),
+                                new XElement(nameSpace + "ContentLength", fileXmlLength),
                                 new XElement(nameSpace + "HashValue", hashXml, 
                                     new XAttribute("algorithm", "SHA-256"),
                                     new XAttribute("encoding","Base64")),
                                 new XElement(nameSpace + "FileSignatureList",
-                                    new XAttribute("filesNumber", listAES26.Count),
+                                    new XAttribute("filesNumber", listAES256.Count),
                                     new XElement(nameSpace + "Packaging",
                                         new XElement(nameSpace + "SplitZip",
                                             new XAttribute("type", "split"),
@@ -88,7 +88,7 @@ namespace BeltaVo
                                             )
                                         )
                                     ),
-                                    FileSignature(listAES26)
+                                    FileSignature(listAES256)
                                 )
                             )
                         )
@@ -98,16 +98,16 @@ namespace BeltaVo
         }
 
         /// <summary>
-        /// Cuts the array into chunks of maxFileLenght, where only the last may be shorter. An
-        /// empty array yields an empty list. maxFileLenght must be positive, because zero never
+        /// Cuts the array into chunks of maxFileLength, where only the last may be shorter. An
+        /// empty array yields an empty list. maxFileLength must be positive, because zero never
         /// advances i.
         /// </summary>
-        public List<byte[]> PodzielTabliceBytow(byte[] table, int maxFileLenght)
+        public List<byte[]> PodzielTabliceBytow(byte[] table, int maxFileLength)
         {
             List<byte[]> result = new List<byte[]>();
-            for (int i = 0; i < table.Length; i += maxFileLenght)
+            for (int i = 0; i < table.Length; i += maxFileLength)
             {
-                int length = Math.Min(maxFileLenght, table.Length - i);
+                int length = Math.Min(maxFileLength, table.Length - i);
                 byte[] newTable = new byte[length];
                 Buffer.BlockCopy(table, i, newTable, 0, length);
                 result.Add(newTable);
@@ -119,12 +119,12 @@ namespace BeltaVo
         /// Makes one FileSignature per part, in list order. OrdinalNumber counts from 1, while the
         /// file name suffixes count from 0.
         /// </summary>
-        private List<IEnumerable<XElement>> FileSignature(List<AES256> listAES26)
+        private List<IEnumerable<XElement>> FileSignature(List<AES256> listAES256)
         {
             List<IEnumerable<XElement>> listaSignature = new List<IEnumerable<XElement>>();
             var counter = 1;
             XNamespace nameSpace = "http://e-dokumenty.mf.gov.pl";
-            foreach (var entity in listAES26)
+            foreach (var entity in listAES256)
             {
                 XDocument xml = new XDocument(
                     new XElement(nameSpace + "FileSignature",

@@ -17,7 +17,7 @@ namespace BeltaVo
     class Program
     {
 
-        private static Cryptography cryptografy;
+        private static Cryptography cryptography;
         private static PrepareDocument document;
         private static ElectronicSignature signature;
         private static ConnectionToRestService klientRest;
@@ -35,7 +35,7 @@ namespace BeltaVo
                 {
                     // One Cryptography instance serves every file, so each request's key and IV
                     // come from the same object that encrypted that file's parts.
-                    cryptografy = new Cryptography();
+                    cryptography = new Cryptography();
                     document = new PrepareDocument();
                     signature = new ElectronicSignature();
                     klientRest = new ConnectionToRestService();
@@ -123,7 +123,7 @@ namespace BeltaVo
         /// </summary>
         private static void WyslijJPK(string JPKFile)
         {
-            bool errors = false;
+            bool uploadFinished = false;
             string path = null;
             try
             {
@@ -131,7 +131,7 @@ namespace BeltaVo
 
                 // SHA-256 covers the original XML bytes, not the zip. HashValue and ContentLength
                 // in the request both describe the plain file.
-                var hashXml = cryptografy.UtworzSkrotSHA256(JPKFile);
+                var hashXml = cryptography.UtworzSkrotSHA256(JPKFile);
                 var compressedEntity = document.Skompresuj(JPKFile);
 
                 List<byte[]> listCompressedEntity;
@@ -154,8 +154,8 @@ namespace BeltaVo
                         // Each part is encrypted on its own. Its MD5 and size are taken from the
                         // encrypted bytes, which is what FileSignature reports.
                         var aes256 = new AES256();
-                        aes256.fileAES256 = cryptografy.SzyfrujAes(entity);
-                        aes256.MD5 = cryptografy.HaszujMD5(aes256.fileAES256);
+                        aes256.fileAES256 = cryptography.SzyfrujAes(entity);
+                        aes256.MD5 = cryptography.HaszujMD5(aes256.fileAES256);
                         // The suffix goes before the first dot of the name, so part 0 of "JPK.xml"
                         // becomes "JPK-000.xml.zip". The suffix is "-00" followed by n, so part 10
                         // gives "-0010".
@@ -168,15 +168,15 @@ namespace BeltaVo
                 }
 
                 var kodFormularza = PobierzKodFormularza(JPKFile);
-                var fileXmlLenght = File.ReadAllBytes(JPKFile).Length.ToString();
-                var encodeKeyAes = cryptografy.SzyfrujKluczAes();
+                var fileXmlLength = File.ReadAllBytes(JPKFile).Length.ToString();
+                var encodeKeyAes = cryptography.SzyfrujKluczAes();
                 // Thrown outside the inner try, so the outer CryptographicException handler shows
                 // it and the XML stays in place.
                 if (encodeKeyAes == null)
                     throw new CryptographicException("Nie można zaszyforwać klucza AES");
                 
                 var documentToInitUpload = document.UtworzXmlZadania(encodeKeyAes, kodFormularza, Path.GetFileName(JPKFile), 
-                    hashXml, fileXmlLenght, listAES256, cryptografy.IV, documentType);
+                    hashXml, fileXmlLength, listAES256, cryptography.IV, documentType);
                 // Failures while signing reach the outer handlers, which turn them into message
                 // boxes.
                 var initUploadSigned = signature.PodpiszXml(DoXmlDocument(documentToInitUpload));
@@ -194,9 +194,9 @@ namespace BeltaVo
                         Directory.CreateDirectory(Properties.Settings.Default.Archiwum);
                     
 
-                    // Despite its name, true means the upload finished. From here on the finally
-                    // block leaves the file alone, even if the move or the status call fails.
-                    errors = true;
+                    // From here on the finally block leaves the file alone, even if the move or
+                    // the status call fails.
+                    uploadFinished = true;
                     string date;
                     date = DateTime.Now.ToString("ddMMyyHHmmss");
                     var destPath = Path.Combine(Properties.Settings.Default.Archiwum, Path.GetFileName(path));
@@ -212,7 +212,7 @@ namespace BeltaVo
                 catch (CryptographicException e)
                 {
                     Log log = new Log();
-                    log.UtorzLog(Path.GetFileName(JPKFile), null);
+                    log.UtworzLog(Path.GetFileName(JPKFile), null);
                     // The .blad report sits next to the source XML, with the extension replaced.
                     var filePath = Path.ChangeExtension(path, ".blad");
                     Status status = new Status();
@@ -222,7 +222,7 @@ namespace BeltaVo
                 catch (ConnectionException e)
                 {
                     Log log = new Log();
-                    log.UtorzLog(Path.GetFileName(JPKFile), null);
+                    log.UtworzLog(Path.GetFileName(JPKFile), null);
                     MessageBox.Show(e.Message, "Błąd połączenia");
                     // The return still runs the finally block, so the file is renamed .niewyslane.
                     return;
@@ -242,7 +242,7 @@ namespace BeltaVo
                 catch (CannotReadInitUploadObjectException e)
                 {
                     Log log = new Log();
-                    log.UtorzLog(Path.GetFileName(JPKFile), null);
+                    log.UtworzLog(Path.GetFileName(JPKFile), null);
                     var filePath = Path.ChangeExtension(path, ".blad");
                     Status status = new Status();
                     status.ZapiszBladDoPliku(filePath, e, null);
@@ -250,7 +250,7 @@ namespace BeltaVo
                 catch (Exception e)
                 {
                     Log log = new Log();
-                    log.UtorzLog(Path.GetFileName(JPKFile), null);
+                    log.UtworzLog(Path.GetFileName(JPKFile), null);
                     var filePath = Path.ChangeExtension(path, ".blad");
                     Status status = new Status();
                     status.ZapiszBladDoPliku(filePath, e.Message);
@@ -259,7 +259,7 @@ namespace BeltaVo
                 {
                     // A failure before the upload finished renames the file to .niewyslane, so it
                     // no longer matches *.xml.
-                    if (!errors) File.Move(path, Path.ChangeExtension(path, ".niewyslane"));
+                    if (!uploadFinished) File.Move(path, Path.ChangeExtension(path, ".niewyslane"));
                 }
             }
             catch (DirectoryNotFoundException)

@@ -14,7 +14,7 @@ namespace BeltaVo
         /// Saves to the given path, not under Upo. Status holds the numeric value and StatusOpis
         /// its text form.
         /// </summary>
-        public void ZapiszBladDoPliku(string path, CannotReadInitUploadObjectException e, string referenceName)
+        public void ZapiszBladDoPliku(string path, CannotReadInitUploadObjectException e, string referenceNumber)
         {
             if (!Directory.Exists(Properties.Settings.Default.Upo))
                 Directory.CreateDirectory(Properties.Settings.Default.Upo);
@@ -22,12 +22,12 @@ namespace BeltaVo
                 new XElement(nameSpace + "Envelope",
                     new XAttribute(XNamespace.Xmlns + "soapenv", nameSpace),
                     new XElement(nameSpace + "Body",
-                        new XElement(nameSpace1 + "sendDocumentResponse",
-                            new XAttribute(XNamespace.Xmlns + "ns", nameSpace1),
-                            new XElement(nameSpace1 + "refId", referenceName),
-                            new XElement(nameSpace1 + "Status", (int)e.Status),
-                            new XElement(nameSpace1 + "StatusOpis", e.Status),
-                            new XElement(nameSpace1 + "Opis", e.Message))))
+                        new XElement(bramkaNamespace + "sendDocumentResponse",
+                            new XAttribute(XNamespace.Xmlns + "ns", bramkaNamespace),
+                            new XElement(bramkaNamespace + "refId", referenceNumber),
+                            new XElement(bramkaNamespace + "Status", (int)e.Status),
+                            new XElement(bramkaNamespace + "StatusOpis", e.Status),
+                            new XElement(bramkaNamespace + "Opis", e.Message))))
                     );
             xml.Save(path);
         }
@@ -43,9 +43,9 @@ namespace BeltaVo
                 new XElement(nameSpace + "Envelope",
                     new XAttribute(XNamespace.Xmlns + "soapenv", nameSpace),
                     new XElement(nameSpace + "Body",
-                        new XElement(nameSpace1 + "sendDocumentResponse",
-                           new XAttribute(XNamespace.Xmlns + "ns", nameSpace1),
-                           new XElement(nameSpace1 + "Błąd", error))))
+                        new XElement(bramkaNamespace + "sendDocumentResponse",
+                           new XAttribute(XNamespace.Xmlns + "ns", bramkaNamespace),
+                           new XElement(bramkaNamespace + "Błąd", error))))
                     );
             xml.Save(path);
         }
@@ -54,7 +54,7 @@ namespace BeltaVo
         /// Saves to Upo/&lt;fileName&gt;.status. Status is the numeric code and StatusOpis the enum
         /// name, for example 404 and "NotFound".
         /// </summary>
-        public  void ZapiszStatusDoXml(string fileName, HttpStatusCode status, string referenceName, string answer = null)
+        public  void ZapiszStatusDoXml(string fileName, HttpStatusCode status, string referenceNumber, string answer = null)
         {
             if (!Directory.Exists(Properties.Settings.Default.Upo))
                 Directory.CreateDirectory(Properties.Settings.Default.Upo);
@@ -62,12 +62,12 @@ namespace BeltaVo
                 new XElement(nameSpace + "Envelope",
                     new XAttribute(XNamespace.Xmlns + "soapenv", nameSpace),
                     new XElement(nameSpace + "Body",
-                        new XElement(nameSpace1 + "sendDocumentResponse",
-                            new XAttribute(XNamespace.Xmlns + "ns", nameSpace1),
-                            new XElement(nameSpace1 + "refId", referenceName),
-                            new XElement(nameSpace1 + "Status", (int)status),
-                            new XElement(nameSpace1 + "StatusOpis", status),
-                            new XElement(nameSpace1 + "Opis", answer))))
+                        new XElement(bramkaNamespace + "sendDocumentResponse",
+                            new XAttribute(XNamespace.Xmlns + "ns", bramkaNamespace),
+                            new XElement(bramkaNamespace + "refId", referenceNumber),
+                            new XElement(bramkaNamespace + "Status", (int)status),
+                            new XElement(bramkaNamespace + "StatusOpis", status),
+                            new XElement(bramkaNamespace + "Opis", answer))))
                     );
             var pathUpo = Path.Combine(Properties.Settings.Default.Upo, fileName + ".status");
            xml.Save(pathUpo);
@@ -77,7 +77,7 @@ namespace BeltaVo
         /// Writes the same .status file, with code and description from the server reply. Any UPO
         /// text is saved unchanged as Upo/_&lt;fileName&gt;.
         /// </summary>
-        public void ZapiszStatusDoXml(StatusRequest req, string fileName, string referenceName)
+        public void ZapiszStatusDoXml(StatusRequest req, string fileName, string referenceNumber)
         {
             if (!Directory.Exists(Properties.Settings.Default.Upo))
                 Directory.CreateDirectory(Properties.Settings.Default.Upo);
@@ -85,11 +85,11 @@ namespace BeltaVo
                 new XElement(nameSpace + "Envelope",
                     new XAttribute(XNamespace.Xmlns + "soapenv", nameSpace),
                     new XElement(nameSpace + "Body",
-                        new XElement(nameSpace1 + "sendDocumentResponse",
-                            new XAttribute(XNamespace.Xmlns + "ns", nameSpace1),
-                            new XElement(nameSpace1 + "refId", referenceName),
-                            new XElement(nameSpace1 + "Status", req.Code),
-                            new XElement(nameSpace1 + "StatusOpis", req.Description))))
+                        new XElement(bramkaNamespace + "sendDocumentResponse",
+                            new XAttribute(XNamespace.Xmlns + "ns", bramkaNamespace),
+                            new XElement(bramkaNamespace + "refId", referenceNumber),
+                            new XElement(bramkaNamespace + "Status", req.Code),
+                            new XElement(bramkaNamespace + "StatusOpis", req.Description))))
                     );
             ;
             var pathStatus = Path.Combine(Properties.Settings.Default.Upo, fileName + ".status");
@@ -100,7 +100,7 @@ namespace BeltaVo
 
         private XNamespace nameSpace = "http://schemas.xmlsoap.org/soap/envelope/";
         private XNamespace nameSpace2 = "ns:refId";
-        private XNamespace nameSpace1 = "https://bramka.e-dokumenty.mf.gov.pl/xsd";
+        private XNamespace bramkaNamespace = "https://bramka.e-dokumenty.mf.gov.pl/xsd";
         private XNamespace ns = "ns";
 
 
