@@ -41,8 +41,7 @@ namespace BeltaVo
             }
 
             /* Wysłanie żądania do InitUpload */
-            string url = Settings.Default.InitUploadAddress;
-            RestClient restClient = new RestClient(url);
+            RestClient restClient = new RestClient(Settings.Default.InitUploadAddress);
             restClient.ClientCertificates = new X509CertificateCollection();
             restClient.ClientCertificates.Add(certificate);
 
@@ -151,7 +150,7 @@ namespace BeltaVo
             if (response.StatusCode != HttpStatusCode.OK)
             {
                 // Only the file name is recorded, not the full path.
-                string nazwaPliku = System.IO.Path.GetFileName(filePath);
+                string nazwaPliku = Path.GetFileName(filePath);
 
                 Status status = new Status();
                 status.ZapiszStatusDoXml(nazwaPliku, response.StatusCode, request.ReferenceNumber, response.Content);

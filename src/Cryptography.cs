@@ -40,7 +40,7 @@ namespace BeltaVo
 
             // Opens the file without an explicit share mode; it fails if another process holds it
             // open for writing.
-            using (var stream = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+            using (var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
             {
                 stream.Position = 0;
 

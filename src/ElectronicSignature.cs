@@ -131,7 +131,6 @@ namespace BeltaVo
         private void AddSignedSignatureProperties(SignedSignatureProperties signedSignatureProperties, SignedDataObjectProperties signedDataObjectProperties,
                                                     UnsignedSignatureProperties unsignedSignatureProperties)
         {
-            XmlDocument doc = new XmlDocument();
             Cert cert = new Cert();
 
             cert.IssuerSerial.X509IssuerName = Certificate.IssuerName.Name;
@@ -179,15 +178,13 @@ namespace BeltaVo
 
             /* Pobranie fragmentu zawierajacego podpis */
             XmlElement signatureXmlElement = envelopedSignatureXmlDocument.DocumentElement;
-            KnownSignatureStandard signingStandard = xadesSignedXml.SignatureStandard;
 
             /* Utworzenie właściwej sekcja xml do wyświetlenia*/
             XmlDocument signatureXmlDocument = new XmlDocument();
             signatureXmlDocument.PreserveWhitespace = true;
-            XmlElement xmlElement = signatureXmlElement;
             // The whole signed document is returned, reloaded with whitespace kept so the
             // signature stays valid.
-            signatureXmlDocument.LoadXml(xmlElement.OuterXml);
+            signatureXmlDocument.LoadXml(signatureXmlElement.OuterXml);
 
             return signatureXmlDocument;
         }

@@ -128,7 +128,7 @@ namespace BeltaVo
             {
                 XDocument xml = new XDocument(
                     new XElement(nameSpace + "FileSignature",
-                        new XElement(nameSpace + "OrdinalNumber", (counter).ToString()),
+                        new XElement(nameSpace + "OrdinalNumber", counter.ToString()),
                         new XElement(nameSpace + "FileName", entity.fileName),
                         new XElement(nameSpace + "ContentLength", entity.fileSize),
                         new XElement(nameSpace + "HashValue", entity.MD5,

@@ -84,8 +84,7 @@ namespace BeltaVo
         {
             var xDocument = XDocument.Load(fileName);
             var xDescendants = xDocument.Descendants();
-            var xElement = xDescendants.Where(p => p.Name.LocalName == "KodFormularza")
-                .Select(p => p);
+            var xElement = xDescendants.Where(p => p.Name.LocalName == "KodFormularza");
             var xElementAttributes = xElement.Attributes();
             var kodSystemowy = xElementAttributes.Where(p => p.Name == "kodSystemowy")
                 .Select(p => p.Value).First();
@@ -124,11 +123,8 @@ namespace BeltaVo
         private static void WyslijJPK(string JPKFile)
         {
             bool uploadFinished = false;
-            string path = null;
             try
             {
-                path = JPKFile;
-
                 // SHA-256 covers the original XML bytes, not the zip. HashValue and ContentLength
                 // in the request both describe the plain file.
                 var hashXml = cryptography.UtworzSkrotSHA256(JPKFile);
@@ -183,8 +179,7 @@ namespace BeltaVo
 
                 try
                 {
-                    var initUploadObject = new InitUploadObject();
-                    initUploadObject = klientRest.InitUploadSigned(initUploadSigned);
+                    var initUploadObject = klientRest.InitUploadSigned(initUploadSigned);
                     // The order is fixed: init returns the reference and upload targets, then the
                     // parts go up, then FinishUpload closes the session.
                     klientRest.PutBlob(initUploadObject, listAES256);
@@ -197,13 +192,12 @@ namespace BeltaVo
                     // From here on the finally block leaves the file alone, even if the move or
                     // the status call fails.
                     uploadFinished = true;
-                    string date;
-                    date = DateTime.Now.ToString("ddMMyyHHmmss");
-                    var destPath = Path.Combine(Properties.Settings.Default.Archiwum, Path.GetFileName(path));
+                    string date = DateTime.Now.ToString("ddMMyyHHmmss");
+                    var destPath = Path.Combine(Properties.Settings.Default.Archiwum, Path.GetFileName(JPKFile));
                     // The extension is replaced by a ddMMyyHHmmss stamp, so JPK.xml becomes
                     // JPK.<stamp>. Two files with the same name archived in the same second
                     // collide, and File.Move throws IOException.
-                    File.Move(path, Path.ChangeExtension(destPath, "." + date));
+                    File.Move(JPKFile, Path.ChangeExtension(destPath, "." + date));
                     // Runs after the move, so a failure here is reported by the handlers below
                     // while the XML is already archived.
                     klientRest.Status(initUploadObject.ReferenceNumber, Path.GetFileName(JPKFile));
@@ -214,7 +208,7 @@ namespace BeltaVo
                     Log log = new Log();
                     log.UtworzLog(Path.GetFileName(JPKFile), null);
                     // The .blad report sits next to the source XML, with the extension replaced.
-                    var filePath = Path.ChangeExtension(path, ".blad");
+                    var filePath = Path.ChangeExtension(JPKFile, ".blad");
                     Status status = new Status();
                     status.ZapiszBladDoPliku(filePath, e.Message);
                     File.WriteAllText(filePath, e.Message);
@@ -243,7 +237,7 @@ namespace BeltaVo
                 {
                     Log log = new Log();
                     log.UtworzLog(Path.GetFileName(JPKFile), null);
-                    var filePath = Path.ChangeExtension(path, ".blad");
+                    var filePath = Path.ChangeExtension(JPKFile, ".blad");
                     Status status = new Status();
                     status.ZapiszBladDoPliku(filePath, e, null);
                 }
@@ -251,7 +245,7 @@ namespace BeltaVo
                 {
                     Log log = new Log();
                     log.UtworzLog(Path.GetFileName(JPKFile), null);
-                    var filePath = Path.ChangeExtension(path, ".blad");
+                    var filePath = Path.ChangeExtension(JPKFile, ".blad");
                     Status status = new Status();
                     status.ZapiszBladDoPliku(filePath, e.Message);
                 }
@@ -259,7 +253,7 @@ namespace BeltaVo
                 {
                     // A failure before the upload finished renames the file to .niewyslane, so it
                     // no longer matches *.xml.
-                    if (!uploadFinished) File.Move(path, Path.ChangeExtension(path, ".niewyslane"));
+                    if (!uploadFinished) File.Move(JPKFile, Path.ChangeExtension(JPKFile, ".niewyslane"));
                 }
             }
             catch (DirectoryNotFoundException)

@@ -10,12 +10,6 @@ using System.Xml.Linq;
 
 namespace Microsoft.Xades
 {
-    public enum KnownSignatureStandard
-    {
-        XmlDsig,
-        Xades
-    }
-
     public class XadesSignedXml : SignedXml
     {
         public const string XadesNamespaceUri = "http://uri.etsi.org/01903/v1.3.2#";
@@ -31,11 +25,6 @@ namespace Microsoft.Xades
         /// Id of the SignatureValue element written by GetXml.
         /// </summary>
         public string SignatureValueId { get; set; }
-
-        public KnownSignatureStandard SignatureStandard
-        {
-            get { return signedProperties == null ? KnownSignatureStandard.XmlDsig : KnownSignatureStandard.Xades; }
-        }
 
         public void AddXadesObject(XadesObject xadesObject)
         {
