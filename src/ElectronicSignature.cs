@@ -115,11 +115,11 @@ namespace BeltaVo
             /* Dodanie właściwego algorytmu haszującego do certyfikatu */
             if (Certificate.SignatureAlgorithm.FriendlyName.Contains("sha512"))
             {
-                xadesSignedXml.SignedInfo.SignatureMethod = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha512";
+                xadesSignedXml.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA512Url;
             }
             else if (Certificate.SignatureAlgorithm.FriendlyName.Contains("sha256"))
             {
-                xadesSignedXml.SignedInfo.SignatureMethod = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
+                xadesSignedXml.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA256Url;
             }
 
             KeyInfo keyInfo = new KeyInfo();
