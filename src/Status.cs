@@ -91,7 +91,6 @@ namespace BeltaVo
                             new XElement(bramkaNamespace + "Status", req.Code),
                             new XElement(bramkaNamespace + "StatusOpis", req.Description))))
                     );
-            ;
             var pathStatus = Path.Combine(Properties.Settings.Default.Upo, fileName + ".status");
             xml.Save(pathStatus);
             if(req.Upo != "")
@@ -99,9 +98,7 @@ namespace BeltaVo
         }
 
         private XNamespace nameSpace = "http://schemas.xmlsoap.org/soap/envelope/";
-        private XNamespace nameSpace2 = "ns:refId";
         private XNamespace bramkaNamespace = "https://bramka.e-dokumenty.mf.gov.pl/xsd";
-        private XNamespace ns = "ns";
 
 
     }
